@@ -2540,9 +2540,7 @@ namespace ScanToTopo.Core
         /// </summary>
         public static void Cycle()
         {
-            // Cycle order. It must contain exactly the table codes in Strings, or some language
-            // would be unreachable from the toggle.
-            string[] order = { "fr", "en", "es", "de", "pt", "zh", "ru", "ja" };
+            string[] order = LanguageOrder;
             // If _current is not in the list, index stays 0 and the next language is "en".
             int index = 0;
             for (int i = 0; i < order.Length; i++)
@@ -2556,8 +2554,43 @@ namespace ScanToTopo.Core
             Save();
         }
 
-        /// <summary>Current language code, e.g. "fr" or "en".</summary>
-        public static string Current => _current;
+        /// <summary>
+        /// Cycle order. It must contain exactly the table codes in Strings, or some language
+        /// would be unreachable from the toggle.
+        /// </summary>
+        private static readonly string[] LanguageOrder = { "fr", "en", "es", "de", "pt", "zh", "ru", "ja" };
+
+        /// <summary>The shipped language codes, in Cycle's order.</summary>
+        public static IReadOnlyList<string> AvailableLanguages => LanguageOrder;
+
+        /// <summary>Each language's name in that language, for the language list.</summary>
+        public static string LanguageDisplayName(string code)
+        {
+            switch (code)
+            {
+                case "fr": return "Français";
+                case "en": return "English";
+                case "es": return "Español";
+                case "de": return "Deutsch";
+                case "pt": return "Português";
+                case "zh": return "中文";
+                case "ru": return "Русский";
+                case "ja": return "日本語";
+                default: return code;
+            }
+        }
+
+        /// <summary>Current language code, e.g. "fr" or "en". Setting a shipped code saves it, as Cycle does.</summary>
+        public static string Current
+        {
+            get => _current;
+            set
+            {
+                if (value == null || !Strings.ContainsKey(value)) return;
+                _current = value;
+                Save();
+            }
+        }
 
         /// <summary>Short label of the current language, for display.</summary>
         public static string CurrentLabel
@@ -2600,5 +2633,11 @@ namespace ScanToTopo.Core
 
         /// <summary>Shortcut for Get(key) followed by string.Format(args).</summary>
         public static string Format(string key, params object[] args) => string.Format(Get(key), args);
+
+        /// <summary>Short name for Get, used by the ribbon and the windows.</summary>
+        public static string T(string key) => Get(key);
+
+        /// <summary>Short name for Format.</summary>
+        public static string F(string key, params object[] args) => Format(key, args);
     }
 }

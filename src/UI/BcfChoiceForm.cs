@@ -4,6 +4,8 @@ using ScanToTopo.Core;
 
 namespace ScanToTopo.UI
 {
+    public enum BcfChoiceResult { OpenExisting, CreateNew, Cancelled }
+
     /// <summary>
     /// Asks what to do with a BCF file: open an existing one or create a new one.
     /// </summary>

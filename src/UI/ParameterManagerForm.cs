@@ -4,6 +4,8 @@ using ScanToTopo.Core;
 
 namespace ScanToTopo.UI;
 
+public enum ParameterManagerMode { Audit, RenameBulk, CopyValue }
+
 /// <summary>
 /// Modal chooser for one of three parameter-management modes; Mode is meant to be read after
 /// DialogResult is true.

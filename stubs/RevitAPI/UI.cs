@@ -289,7 +289,15 @@ namespace Autodesk.Revit.UI
 
     public class DockablePaneProviderData
     {
-        public System.Windows.FrameworkElement FrameworkElement { get; set; }
+        // Held as object so that the class loads where WPF is absent (Mono); the property keeps Revit's type.
+        private object _frameworkElement;
+
+        public System.Windows.FrameworkElement FrameworkElement
+        {
+            get => (System.Windows.FrameworkElement)_frameworkElement;
+            set => _frameworkElement = value;
+        }
+
         public DockablePaneState InitialState { get; set; } = new DockablePaneState();
         public bool VisibleByDefault { get; set; } = true;
     }

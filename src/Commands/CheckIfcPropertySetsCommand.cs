@@ -1,16 +1,94 @@
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using ScanToTopo.Core;
+using ScanToTopo.UI;
 
 namespace ScanToTopo.Commands
 {
-    /// <summary>Placeholder until its own issue: the button exists but does nothing yet.</summary>
-    [Transaction(TransactionMode.Manual)]
+    public class PropertySetCheckReport
+    {
+        public int Elements, Filled, Empty, Absent, WithoutTable;
+        public readonly List<object[]> Rows = new List<object[]>();
+    }
+
+    /// <summary>Read-only check of the common IFC properties of a few well-established classes.</summary>
+    [Transaction(TransactionMode.ReadOnly)]
     public class CheckIfcPropertySetsCommand : IExternalCommand
     {
+        /// <summary>The common properties checked per IFC class; other classes have no table.</summary>
+        public static readonly Dictionary<string, string[]> CommonProperties = new Dictionary<string, string[]>
+        {
+            ["IfcWall"] = new[] { "IsExternal", "LoadBearing", "FireRating" },
+            ["IfcDoor"] = new[] { "IsExternal", "FireRating" },
+            ["IfcSlab"] = new[] { "IsExternal", "LoadBearing", "FireRating" },
+            ["IfcColumn"] = new[] { "IsExternal", "LoadBearing", "FireRating" },
+            ["IfcBeam"] = new[] { "IsExternal", "LoadBearing", "FireRating" },
+            ["IfcRoof"] = new[] { "IsExternal", "FireRating" },
+        };
+
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
-            return Result.Failed;
+            try
+            {
+                var uiApp = commandData.Application;
+                var report = Check(uiApp.ActiveUIDocument.Document);
+                string summary = Localization.F("pset.summary", report.Elements, report.Filled, report.Empty, report.Absent, report.WithoutTable);
+
+                string? path = FileDialogs.AskSavePath(uiApp.MainWindowHandle, "VerificationPropertySets.csv", FileDialogs.CsvFilter);
+                if (path != null)
+                {
+                    try { CsvReport.Write(path, Localization.T("csv.pset.header"), report.Rows); }
+                    catch (Exception ex) { summary += "\n\n" + Localization.F("pset.csvfail", ex.Message); }
+                }
+                TaskDialog.Show("MelmeTra", summary);
+                return Result.Succeeded;
+            }
+            catch (Exception ex)
+            {
+                message = ex.Message;
+                return Result.Failed;
+            }
         }
+
+        /// <summary>
+        /// For each physical element, its IFC class (the exported one, else the recommended one) and,
+        /// where the class has a table, each property found on the instance, then on its type.
+        /// </summary>
+        public static PropertySetCheckReport Check(Document doc)
+        {
+            var report = new PropertySetCheckReport();
+            foreach (var element in IfcClassification.GetPhysicalElements(doc))
+            {
+                report.Elements++;
+                var type = IfcClassification.TypeOf(element);
+                string ifcClass = IfcClassification.EffectiveValue(
+                    IfcClassification.FindExportParameter(element), IfcClassification.FindExportParameter(type));
+                if (ifcClass.Length == 0) ifcClass = IfcClassification.RecommendedClass(element);
+
+                long id = ElementIdCompat.ToLong(element.Id);
+                if (!CommonProperties.TryGetValue(ifcClass, out var properties))
+                {
+                    report.WithoutTable++;
+                    report.Rows.Add(new object[] { id, element.Category.Name, ifcClass, "", Localization.T("Sans table de vérification") });
+                    continue;
+                }
+
+                foreach (var name in properties)
+                {
+                    var onInstance = element.LookupParameter(name);
+                    var onType = type?.LookupParameter(name);
+                    string status;
+                    if (IsFilled(onInstance) || IsFilled(onType)) { report.Filled++; status = Localization.T("Renseignée"); }
+                    else if (onInstance != null || onType != null) { report.Empty++; status = Localization.T("Présente mais vide"); }
+                    else { report.Absent++; status = Localization.T("Absente"); }
+                    report.Rows.Add(new object[] { id, element.Category.Name, ifcClass, name, status });
+                }
+            }
+            return report;
+        }
+
+        private static bool IsFilled(Parameter? p)
+            => p != null && p.HasValue && (p.StorageType != StorageType.String || !string.IsNullOrWhiteSpace(p.AsString()));
     }
 }

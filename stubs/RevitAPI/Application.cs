@@ -13,9 +13,9 @@ namespace Autodesk.Revit.ApplicationServices
         private DefinitionFile _sharedFile;
 
         /// <summary>Stand-in only: a Revit session with no document open.</summary>
-        public Application() { }
+        public Application() { Documents = new DocumentSet(this); }
 
-        public DocumentSet Documents { get; } = new DocumentSet();
+        public DocumentSet Documents { get; }
         public string SharedParametersFilename { get; set; } = "";
         public string LoginUserId => "";
         public static bool IsLoggedIn => false;
@@ -46,6 +46,9 @@ namespace Autodesk.Revit.DB
     public class DocumentSet : IEnumerable
     {
         private readonly List<Document> _items = new List<Document>();
+        private readonly Autodesk.Revit.ApplicationServices.Application _application;
+        internal DocumentSet(Autodesk.Revit.ApplicationServices.Application application) { _application = application; }
+
         public int Size => _items.Count;
         public bool IsEmpty => _items.Count == 0;
 
@@ -53,6 +56,7 @@ namespace Autodesk.Revit.DB
         {
             if (_items.Contains(document)) return false;
             _items.Add(document);
+            document.Application = _application;
             return true;
         }
 

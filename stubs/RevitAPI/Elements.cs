@@ -113,9 +113,11 @@ namespace Autodesk.Revit.DB
     public class Family : Element
     {
         /// <summary>Stand-in only.</summary>
-        public Family(BuiltInCategory category, string name) : base(category, name) { FamilyCategoryId = new ElementId(category); }
+        public Family(BuiltInCategory category, string name) : base(BuiltInCategory.INVALID, name) { FamilyCategoryId = new ElementId(category); }
 
+        /// <summary>A family element has no category of its own; its members take this one.</summary>
         public ElementId FamilyCategoryId { get; }
+        public Category FamilyCategory => Category.GetCategory(Document, FamilyCategoryId);
     }
 
     public class FamilySymbol : ElementType
@@ -278,7 +280,14 @@ namespace Autodesk.Revit.DB
         public string PathName => "";
         public bool IsFamily => false;
         public bool IsLinked { get; internal set; }
-        public Application Application { get; internal set; }
+        private Application _application;
+
+        /// <summary>The session that opened the document; a document made alone gets a session of its own.</summary>
+        public Application Application
+        {
+            get => _application ??= new Application();
+            internal set => _application = value;
+        }
         public Settings Settings { get; } = new Settings();
         public BindingMap ParameterBindings { get; }
         public View ActiveView { get; internal set; }

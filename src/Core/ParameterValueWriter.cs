@@ -63,7 +63,11 @@ namespace ScanToTopo.Core
             if (p.StorageType == StorageType.Integer && int.TryParse(newValue, out int iv))
                 return p.Set(iv);
 
-            // Any value not handled above, including unparsable numbers, goes through Revit's
+            // Revit's display-string parsing only applies to value types, so text is set as it is.
+            if (p.StorageType == StorageType.String)
+                return p.Set(newValue ?? "");
+
+            // Any other value not handled above, including unparsable numbers, goes through Revit's
             // display-string parsing. A null value is sent as an empty string.
             return p.SetValueString(newValue ?? "");
         }

@@ -215,7 +215,8 @@ namespace ScanToTopo.Core
             return report;
         }
 
-        private static Parameter? FindParameter(Document doc, Element owner, ColumnTarget target)
+        /// <summary>The parameter behind the target on this element or type: by id when it has one, else by name.</summary>
+        public static Parameter? FindParameter(Document doc, Element owner, ColumnTarget target)
         {
             var id = target.ParameterId;
             if (id != null && id != ElementId.InvalidElementId)

@@ -58,7 +58,7 @@ namespace ScanToTopo.Core
         private static bool IsYesNo(Parameter p) => p.Definition.GetDataType() == SpecTypeId.Boolean.YesNo;
 
         /// <summary>The value as the export writes it and the import reads it back, to tell unchanged values.</summary>
-        private static string CurrentText(Parameter p)
+        public static string ValueText(Parameter p)
         {
             if (!p.HasValue) return "";
             switch (p.StorageType)
@@ -181,7 +181,7 @@ namespace ScanToTopo.Core
                             if (created.Add(column)) report.NewParameters++;
                         }
 
-                        string current = CurrentText(p);
+                        string current = ValueText(p);
                         if (!isNew && current == text)
                         {
                             report.Unchanged++;

@@ -38,7 +38,11 @@ namespace ScanToTopo.UI
             "OST_GenericModel"
         };
 
-        private static readonly Dictionary<string, string> CategoryKeys = new()
+        /// <summary>
+        /// Every category with a cat.* text, in display order; the Quantity Manager, copy-value and
+        /// duplicate windows offer those of them present in the project.
+        /// </summary>
+        internal static readonly Dictionary<string, string> CategoryKeys = new()
         {
             { "OST_Walls", "cat.walls" },
             { "OST_Floors", "cat.floors" },
@@ -60,7 +64,17 @@ namespace ScanToTopo.UI
             { "OST_MechanicalEquipment", "cat.mechequip" },
             { "OST_ElectricalEquipment", "cat.elecequip" },
             { "OST_GenericModel", "cat.genericmodel" },
+            { "OST_FurnitureSystems", "cat.furnituresystems" },
+            { "OST_Casework", "cat.casework" },
+            { "OST_SpecialtyEquipment", "cat.specialtyequip" },
+            { "OST_ElectricalFixtures", "cat.elecfixtures" },
+            { "OST_LightingFixtures", "cat.lightingfixtures" },
+            { "OST_PlumbingFixtures", "cat.plumbingfixtures" },
         };
+
+        /// <summary>A category's cat.* text, else its name without the OST_ prefix.</summary>
+        internal static string CategoryLabel(string builtInCategoryName)
+            => CategoryKeys.TryGetValue(builtInCategoryName, out var key) ? Localization.T(key) : builtInCategoryName.Replace("OST_", "");
 
         private static readonly Dictionary<string, (string[] A, string[] B)> Presets = new()
         {

@@ -90,3 +90,19 @@ namespace Autodesk.Revit.DB
         public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => value / Factor(unitTypeId);
     }
 }
+
+namespace Autodesk.Revit.DB
+{
+    public static class LabelUtils
+    {
+        private static readonly Dictionary<string, string> GroupLabels = new Dictionary<string, string>
+        {
+            [GroupTypeId.Data.TypeId] = "Data",
+            [GroupTypeId.IdentityData.TypeId] = "Identity Data",
+            [GroupTypeId.Ifc.TypeId] = "IFC Parameters",
+        };
+
+        public static string GetLabelForGroup(ForgeTypeId groupTypeId)
+            => GroupLabels.TryGetValue(groupTypeId.TypeId, out var label) ? label : "Other";
+    }
+}

@@ -1,16 +1,128 @@
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using ScanToTopo.Core;
+using ScanToTopo.UI;
 
 namespace ScanToTopo.Commands
 {
-    /// <summary>Placeholder until its own issue: the button exists but does nothing yet.</summary>
+    public class ModelCheckReport
+    {
+        public int Warnings, FarElements, EmptyLevels;
+        public readonly List<Finding> Findings = new List<Finding>();
+    }
+
+    /// <summary>
+    /// Read-only health check: unresolved warnings, physical elements far from the project origin and
+    /// levels with no element; CSV, optional BCF, then the results window.
+    /// </summary>
     [Transaction(TransactionMode.Manual)]
     public class ModelCheckerCommand : IExternalCommand
     {
+        /// <summary>Beyond any building: an element this far from the project origin has strayed.</summary>
+        public const double FarFromOriginMeters = 10_000;
+
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
-            return Result.Failed;
+            try
+            {
+                var uiApp = commandData.Application;
+                var doc = uiApp.ActiveUIDocument.Document;
+                var report = Analyze(doc);
+                string summary = Localization.F("modelchecker.summary", report.Warnings, report.FarElements, report.EmptyLevels);
+
+                string? csvPath = FileDialogs.AskSavePath(uiApp.MainWindowHandle, "ModelChecker.csv", FileDialogs.CsvFilter);
+                if (csvPath != null)
+                {
+                    try
+                    {
+                        CsvReport.Write(csvPath, Localization.T("csv.modelchecker.header"), report.Findings.Select(f => f.Columns));
+                        summary += AskAndExportBcf(doc, report.Findings, csvPath, "modelchecker.bcffail", "modelchecker.summary.snapshots");
+                    }
+                    catch (Exception ex)
+                    {
+                        summary += "\n\n" + Localization.F("modelchecker.reportfail", ex.Message);
+                    }
+                }
+                TaskDialog.Show("MelmeTra", summary);
+
+                if (report.Findings.Count > 0)
+                {
+                    FindingsWindow.ShowModeless(uiApp, Localization.T("modelchecker.results.title"),
+                        Localization.F("modelchecker.results.subtitle", report.Findings.Count),
+                        Localization.T("csv.modelchecker.header").Split(';'), report.Findings);
+                }
+                return Result.Succeeded;
+            }
+            catch (Exception ex)
+            {
+                TaskDialog.Show("MelmeTra", Localization.F("modelchecker.error", ex.Message));
+                return Result.Failed;
+            }
+        }
+
+        /// <summary>
+        /// Asks whether to add a BCF file beside the CSV and writes it with the shared export; returns
+        /// what the summary gains (the snapshot note, or the failure).
+        /// </summary>
+        internal static string AskAndExportBcf(Document doc, IList<Finding> findings, string csvPath, string failKey, string snapshotsKey)
+        {
+            if (findings.Count == 0) return "";
+            var answer = TaskDialog.Show("MelmeTra", Localization.T("Exporter aussi un fichier BCF (pour zoomer sur les éléments concernés) ?"),
+                TaskDialogCommonButtons.Yes | TaskDialogCommonButtons.No);
+            if (answer != TaskDialogResult.Yes) return "";
+            try
+            {
+                FindingsBcfExport.Export(doc, findings, Path.ChangeExtension(csvPath, ".bcf"));
+                return findings.Count > FindingsBcfExport.SnapshotCap ? Localization.F(snapshotsKey, FindingsBcfExport.SnapshotCap) : "";
+            }
+            catch (Exception ex)
+            {
+                return "\n\n" + Localization.F(failKey, ex.Message);
+            }
+        }
+
+        public static ModelCheckReport Analyze(Document doc)
+        {
+            var report = new ModelCheckReport();
+            void Add(string type, string title, string description, List<ElementId> ids)
+                => report.Findings.Add(new Finding
+                {
+                    Title = type + " — " + title,
+                    Description = description,
+                    ElementIds = ids,
+                    Columns = new[] { type, description, string.Join(",", ids.Select(ElementIdCompat.ToLong)) },
+                });
+
+            foreach (var warning in doc.GetWarnings())
+            {
+                report.Warnings++;
+                string text = warning.GetDescriptionText();
+                Add(Localization.T("Avertissement"), text, text, warning.GetFailingElements().ToList());
+            }
+
+            double farFeet = UnitUtils.ConvertToInternalUnits(FarFromOriginMeters, UnitTypeId.Meters);
+            foreach (var e in IfcClassification.GetPhysicalElements(doc))
+            {
+                var box = e.get_BoundingBox(null);
+                if (box == null) continue;
+                double distance = ((box.Min + box.Max) * 0.5).GetLength();
+                if (distance <= farFeet) continue;
+                report.FarElements++;
+                Add(Localization.T("Élément éloigné"), e.Name,
+                    $"{e.Category.Name} « {e.Name} » : {UnitUtils.ConvertFromInternalUnits(distance, UnitTypeId.Meters) / 1000:0.0} km de l'origine du projet",
+                    new List<ElementId> { e.Id });
+            }
+
+            var usedLevels = new HashSet<ElementId>(new FilteredElementCollector(doc).WhereElementIsNotElementType()
+                .Where(e => !(e is View) && !(e is Level)).Select(e => e.LevelId));
+            foreach (var level in new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>())
+            {
+                if (usedLevels.Contains(level.Id)) continue;
+                report.EmptyLevels++;
+                Add(Localization.T("Niveau vide"), level.Name, $"Niveau « {level.Name} » : aucun élément rattaché", new List<ElementId> { level.Id });
+            }
+            return report;
         }
     }
 }

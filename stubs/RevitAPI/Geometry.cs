@@ -199,3 +199,42 @@ namespace Autodesk.Revit.Exceptions
         public OperationCanceledException(string message) : base(message) { }
     }
 }
+
+namespace Autodesk.Revit.DB
+{
+    /// <summary>A family's geometry placed by a transform, as Revit gives family instances.</summary>
+    public class GeometryInstance : GeometryObject
+    {
+        private readonly List<GeometryObject> _symbolGeometry;
+
+        /// <summary>Stand-in only.</summary>
+        public GeometryInstance(Transform transform, params GeometryObject[] symbolGeometry)
+        {
+            Transform = transform;
+            _symbolGeometry = symbolGeometry.ToList();
+        }
+
+        public Transform Transform { get; }
+
+        public GeometryElement GetInstanceGeometry()
+            => new GeometryElement(_symbolGeometry.Select(g => g is Solid s ? SolidUtils.CreateTransformed(s, Transform) : g));
+    }
+
+    public class RevitLinkInstance : Element
+    {
+        private readonly Document _linkDocument;
+        private readonly Transform _transform;
+
+        /// <summary>Stand-in only: a loaded link (or, with a null document, an unloaded one) placed by a transform.</summary>
+        public RevitLinkInstance(Document linkDocument, Transform transform) : base(BuiltInCategory.OST_RvtLinks, linkDocument?.Title ?? "Lien")
+        {
+            _linkDocument = linkDocument;
+            _transform = transform;
+            if (linkDocument != null) linkDocument.IsLinked = true;
+        }
+
+        public Document GetLinkDocument() => _linkDocument;
+        public Transform GetTotalTransform() => _transform;
+        public Transform GetTransform() => _transform;
+    }
+}

@@ -9,8 +9,8 @@ namespace ScanToTopo.Core
         public string Description = "";
         public List<ElementId> ElementIds = new List<ElementId>();
 
-        /// <summary>The cells of its row in the results window.</summary>
-        public string[] Columns = new string[0];
+        /// <summary>The cells of its row in the results window (a property, for WPF binding).</summary>
+        public string[] Columns { get; set; } = new string[0];
     }
 
     /// <summary>

@@ -35,12 +35,8 @@ namespace ScanToTopo.Commands
                 var report = Check(uiApp.ActiveUIDocument.Document);
                 string summary = Localization.F("pset.summary", report.Elements, report.Filled, report.Empty, report.Absent, report.WithoutTable);
 
-                string? path = FileDialogs.AskSavePath(uiApp.MainWindowHandle, "VerificationPropertySets.csv", FileDialogs.CsvFilter);
-                if (path != null)
-                {
-                    try { CsvReport.Write(path, Localization.T("csv.pset.header"), report.Rows); }
-                    catch (Exception ex) { summary += "\n\n" + Localization.F("pset.csvfail", ex.Message); }
-                }
+                FileDialogs.SaveCsvReport(uiApp.MainWindowHandle, "VerificationPropertySets.csv", "csv.pset.header", report.Rows, out var failure);
+                if (failure != null) summary += "\n\n" + Localization.F("pset.csvfail", failure);
                 TaskDialog.Show("MelmeTra", summary);
                 return Result.Succeeded;
             }

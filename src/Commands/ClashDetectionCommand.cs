@@ -76,27 +76,7 @@ namespace ScanToTopo.Commands
                     return Result.Failed;
                 }
 
-                string summary = Summary(run, options);
-                string? csvPath = FileDialogs.AskSavePath(uiApp.MainWindowHandle, "Clashs.csv", FileDialogs.CsvFilter);
-                if (csvPath != null)
-                {
-                    try
-                    {
-                        CsvReport.Write(csvPath, Localization.T("csv.clash.header"), run.Findings.Select(f => f.Columns));
-                        summary += ModelCheckerCommand.AskAndExportBcf(doc, run.Findings, csvPath, "clash.bcffail", "clash.summary.snapshots");
-                    }
-                    catch (Exception ex)
-                    {
-                        summary += "\n\n" + Localization.F("clash.csvfail", ex.Message);
-                    }
-                }
-                TaskDialog.Show("MelmeTra", summary);
-
-                if (run.Findings.Count > 0)
-                {
-                    FindingsWindow.ShowModeless(uiApp, Localization.T("clash.results.title"), Localization.F("clash.results.subtitle", run.Findings.Count),
-                        Localization.T("csv.clash.header").Split(';'), run.Findings);
-                }
+                ModelCheckerCommand.ReportFindings(uiApp, "clash", "clash.csvfail", run.Findings, run.Findings.Select(f => f.Columns), Summary(run, options));
                 return Result.Succeeded;
             }
             catch (Exception ex)

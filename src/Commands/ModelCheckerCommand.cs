@@ -30,28 +30,7 @@ namespace ScanToTopo.Commands
                 var doc = uiApp.ActiveUIDocument.Document;
                 var report = Analyze(doc);
                 string summary = Localization.F("modelchecker.summary", report.Warnings, report.FarElements, report.EmptyLevels);
-
-                string? csvPath = FileDialogs.AskSavePath(uiApp.MainWindowHandle, "ModelChecker.csv", FileDialogs.CsvFilter);
-                if (csvPath != null)
-                {
-                    try
-                    {
-                        CsvReport.Write(csvPath, Localization.T("csv.modelchecker.header"), report.Findings.Select(f => f.Columns));
-                        summary += AskAndExportBcf(doc, report.Findings, csvPath, "modelchecker.bcffail", "modelchecker.summary.snapshots");
-                    }
-                    catch (Exception ex)
-                    {
-                        summary += "\n\n" + Localization.F("modelchecker.reportfail", ex.Message);
-                    }
-                }
-                TaskDialog.Show("MelmeTra", summary);
-
-                if (report.Findings.Count > 0)
-                {
-                    FindingsWindow.ShowModeless(uiApp, Localization.T("modelchecker.results.title"),
-                        Localization.F("modelchecker.results.subtitle", report.Findings.Count),
-                        Localization.T("csv.modelchecker.header").Split(';'), report.Findings);
-                }
+                ReportFindings(uiApp, "modelchecker", "modelchecker.reportfail", report.Findings, report.Findings.Select(f => f.Columns), summary);
                 return Result.Succeeded;
             }
             catch (Exception ex)
@@ -62,10 +41,30 @@ namespace ScanToTopo.Commands
         }
 
         /// <summary>
+        /// The end that Model Checker, the clash and the duplicate detectors share, their texts under
+        /// the key prefix given: the CSV report, the optional BCF beside it, the summary, then the
+        /// results window.
+        /// </summary>
+        internal static void ReportFindings(UIApplication uiApp, string keys, string csvFailKey, IList<Finding> findings,
+            IEnumerable<IEnumerable<object>> csvRows, string summary)
+        {
+            string? csvPath = FileDialogs.SaveCsvReport(uiApp.MainWindowHandle, keys + ".csv", "csv." + keys + ".header", csvRows, out var failure);
+            if (failure != null) summary += "\n\n" + Localization.F(csvFailKey, failure);
+            if (csvPath != null) summary += AskAndExportBcf(uiApp.ActiveUIDocument.Document, findings, csvPath, keys + ".bcffail", keys + ".summary.snapshots");
+            TaskDialog.Show("MelmeTra", summary);
+
+            if (findings.Count > 0)
+            {
+                FindingsWindow.ShowModeless(uiApp, Localization.T(keys + ".results.title"), Localization.F(keys + ".results.subtitle", findings.Count),
+                    Localization.T("csv." + keys + ".header").Split(';'), findings);
+            }
+        }
+
+        /// <summary>
         /// Asks whether to add a BCF file beside the CSV and writes it with the shared export; returns
         /// what the summary gains (the snapshot note, or the failure).
         /// </summary>
-        internal static string AskAndExportBcf(Document doc, IList<Finding> findings, string csvPath, string failKey, string snapshotsKey)
+        private static string AskAndExportBcf(Document doc, IList<Finding> findings, string csvPath, string failKey, string snapshotsKey)
         {
             if (findings.Count == 0) return "";
             var answer = TaskDialog.Show("MelmeTra", Localization.T("Exporter aussi un fichier BCF (pour zoomer sur les éléments concernés) ?"),

@@ -49,13 +49,7 @@ namespace ScanToTopo.Commands
             {
                 var report = Audit(uiApp.ActiveUIDocument.Document);
                 string summary = Localization.F("parammanager.auditsummary", report.Bindings, report.DuplicateNames, report.WithoutValue);
-                string? path = FileDialogs.AskSavePath(uiApp.MainWindowHandle, "AuditParametres.csv", FileDialogs.CsvFilter);
-                bool saved = false;
-                if (path != null)
-                {
-                    try { CsvReport.Write(path, Localization.T("csv.parammanager.audit.header"), report.Rows); saved = true; }
-                    catch { }
-                }
+                bool saved = FileDialogs.SaveCsvReport(uiApp.MainWindowHandle, "AuditParametres.csv", "csv.parammanager.audit.header", report.Rows, out _) != null;
                 TaskDialog.Show("MelmeTra", summary + (saved ? "" : Localization.T("parammanager.nosave")));
                 return Result.Succeeded;
             }
@@ -112,8 +106,8 @@ namespace ScanToTopo.Commands
                 if (form.ShowDialog() != true) return Result.Cancelled;
 
                 var report = CopyValue(doc, form.FieldValues[0], form.FieldValues[1], form.SelectedCategories);
-                string? path = FileDialogs.AskSavePath(uiApp.MainWindowHandle, "CopieValeurs.csv", FileDialogs.CsvFilter);
-                if (path != null) CsvReport.Write(path, Localization.T("csv.parammanager.copyvalue.header"), report.Rows);
+                FileDialogs.SaveCsvReport(uiApp.MainWindowHandle, "CopieValeurs.csv", "csv.parammanager.copyvalue.header", report.Rows, out var failure);
+                if (failure != null) throw new IOException(failure);
                 TaskDialog.Show("MelmeTra", Localization.F("parammanager.copyvalue.summary", report.Copied, report.WithoutSource, report.Failed));
                 return Result.Succeeded;
             }

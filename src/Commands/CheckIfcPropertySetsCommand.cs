@@ -75,7 +75,7 @@ namespace ScanToTopo.Commands
                     var onInstance = element.LookupParameter(name);
                     var onType = type?.LookupParameter(name);
                     string status;
-                    if (IsFilled(onInstance) || IsFilled(onType)) { report.Filled++; status = Localization.T("Renseignée"); }
+                    if (ParameterExcel.IsFilled(onInstance) || ParameterExcel.IsFilled(onType)) { report.Filled++; status = Localization.T("Renseignée"); }
                     else if (onInstance != null || onType != null) { report.Empty++; status = Localization.T("Présente mais vide"); }
                     else { report.Absent++; status = Localization.T("Absente"); }
                     report.Rows.Add(new object[] { id, element.Category.Name, ifcClass, name, status });
@@ -83,8 +83,5 @@ namespace ScanToTopo.Commands
             }
             return report;
         }
-
-        private static bool IsFilled(Parameter? p)
-            => p != null && p.HasValue && (p.StorageType != StorageType.String || !string.IsNullOrWhiteSpace(p.AsString()));
     }
 }

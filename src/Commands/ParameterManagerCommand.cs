@@ -143,9 +143,6 @@ namespace ScanToTopo.Commands
             }
         }
 
-        private static bool HasValue(Parameter? p)
-            => p != null && p.HasValue && (p.StorageType != StorageType.String || !string.IsNullOrWhiteSpace(p.AsString()));
-
         /// <summary>
         /// One line per binding: name, GUID, scope, categories, group, whether another binding has the
         /// same name with another definition, and whether a sample of its elements holds a value.
@@ -161,7 +158,7 @@ namespace ScanToTopo.Commands
                 bool duplicate = bindings.Any(o => o.Definition != def && o.Definition.Name == def.Name
                                                    && (GuidOf(doc, o.Definition) != guid || o.Definition.GetDataType() != def.GetDataType()));
                 if (duplicate) duplicateNames.Add(def.Name);
-                bool valueFound = Owners(doc, binding, SampleSizePerCategory).Any(e => HasValue(e.get_Parameter(def)));
+                bool valueFound = Owners(doc, binding, SampleSizePerCategory).Any(e => ParameterExcel.IsFilled(e.get_Parameter(def)));
                 if (!valueFound) report.WithoutValue++;
 
                 report.Rows.Add(new object[]
@@ -180,15 +177,8 @@ namespace ScanToTopo.Commands
         /// <summary>The AncienNom / NouveauNom pairs of the workbook's first sheet.</summary>
         public static List<(string Old, string New)> ReadRenamePairs(string xlsxPath)
         {
-            using var workbook = new XLWorkbook(xlsxPath);
-            var ws = workbook.Worksheets.First();
-            var header = ws.FirstRowUsed();
-            if (header == null) return new List<(string, string)>();
-            var columns = header.CellsUsed().ToDictionary(c => c.GetString().Trim(), c => c.Address.ColumnNumber, StringComparer.OrdinalIgnoreCase);
-            if (!columns.TryGetValue("AncienNom", out int oldCol) || !columns.TryGetValue("NouveauNom", out int newCol))
-                return new List<(string, string)>();
-            return ws.RowsUsed().Where(r => r.RowNumber() > header.RowNumber())
-                .Select(r => (r.Cell(oldCol).GetString().Trim(), r.Cell(newCol).GetString().Trim()))
+            return ParameterExcel.ReadNamedRows(xlsxPath)
+                .Select(cell => (cell("AncienNom"), cell("NouveauNom")))
                 .Where(p => p.Item1.Length > 0 && p.Item2.Length > 0)
                 .ToList();
         }
@@ -222,7 +212,7 @@ namespace ScanToTopo.Commands
                 foreach (var owner in Owners(doc, source.Binding))
                 {
                     var from = owner.get_Parameter(source.Definition);
-                    if (!HasValue(from)) continue;
+                    if (!ParameterExcel.IsFilled(from)) continue;
                     bool copied = CopyRaw(from!, owner.get_Parameter(newDef));
                     if (copied) report.Copied++;
                     else report.Failed++;
@@ -261,7 +251,7 @@ namespace ScanToTopo.Commands
                 {
                     var type = IfcClassification.TypeOf(e);
                     var source = e.LookupParameter(sourceName) ?? type?.LookupParameter(sourceName);
-                    if (!HasValue(source))
+                    if (!ParameterExcel.IsFilled(source))
                     {
                         report.WithoutSource++;
                         continue;

@@ -27,8 +27,18 @@ namespace ScanToTopo.Core
         {
             string snapshotDir = Path.Combine(Path.GetTempPath(), "MelmeTra_BCF_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(snapshotDir);
+            var topics = BuildTopics(doc, findings, snapshotDir);
+            BcfIo.Write(bcfPath, doc.Title, topics);
+            return topics.Count(t => t.SnapshotPath != null);
+        }
+
+        /// <summary>
+        /// One open topic per finding, with a snapshot and camera (in snapshotDir) for the first
+        /// SnapshotCap of them, taken in a temporary capture view.
+        /// </summary>
+        public static List<BcfTopic> BuildTopics(Document doc, IList<Finding> findings, string snapshotDir)
+        {
             var topics = new List<BcfTopic>();
-            int snapshots = 0;
 
             // The capture view is temporary: rolling the transaction back removes it.
             using (var tx = new Transaction(doc, "Vignettes BCF"))
@@ -48,9 +58,9 @@ namespace ScanToTopo.Core
                         };
                         if (view != null && i < SnapshotCap)
                         {
-                            topic.SnapshotPath = SnapshotCapture.CaptureSnapshot(doc, view, f.ElementIds, snapshotDir, $"topic_{i + 1}", out var camera);
+                            topic.SnapshotPath = SnapshotCapture.CaptureSnapshot(doc, view, f.ElementIds, snapshotDir,
+                                $"topic_{Guid.NewGuid():N}", out var camera);
                             topic.Camera = camera;
-                            if (topic.SnapshotPath != null) snapshots++;
                         }
                         topics.Add(topic);
                     }
@@ -60,9 +70,7 @@ namespace ScanToTopo.Core
                     tx.RollBack();
                 }
             }
-
-            BcfIo.Write(bcfPath, doc.Title, topics);
-            return snapshots;
+            return topics;
         }
     }
 }

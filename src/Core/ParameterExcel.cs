@@ -57,6 +57,10 @@ namespace ScanToTopo.Core
 
         private static bool IsYesNo(Parameter p) => p.Definition.GetDataType() == SpecTypeId.Boolean.YesNo;
 
+        /// <summary>Holds a value: a number or yes/no that is set, or text that is not blank.</summary>
+        public static bool IsFilled(Parameter? p)
+            => p != null && p.HasValue && (p.StorageType != StorageType.String || !string.IsNullOrWhiteSpace(p.AsString()));
+
         /// <summary>The value as the export writes it and the import reads it back, to tell unchanged values.</summary>
         public static string ValueText(Parameter p)
         {
@@ -79,6 +83,23 @@ namespace ScanToTopo.Core
                 case XLDataType.Boolean: return cell.GetBoolean() ? "true" : "false";
                 default: return cell.GetString();
             }
+        }
+
+        /// <summary>
+        /// The rows under the first sheet's header, each cell's trimmed text by its column's name (in
+        /// any case); a column that the sheet lacks reads as "".
+        /// </summary>
+        public static List<Func<string, string>> ReadNamedRows(string xlsxPath)
+        {
+            using var workbook = new XLWorkbook(xlsxPath);
+            var ws = workbook.Worksheets.First();
+            var header = ws.FirstRowUsed();
+            if (header == null) return new List<Func<string, string>>();
+            var columns = header.CellsUsed().ToDictionary(c => c.GetString().Trim(), c => c.Address.ColumnNumber, StringComparer.OrdinalIgnoreCase);
+            return ws.RowsUsed().Where(r => r.RowNumber() > header.RowNumber())
+                .Select(r => columns.ToDictionary(kv => kv.Key, kv => r.Cell(kv.Value).GetString().Trim(), StringComparer.OrdinalIgnoreCase))
+                .Select(cells => (Func<string, string>)(name => cells.TryGetValue(name, out var text) ? text : ""))
+                .ToList();
         }
 
         /// <summary>The first sheet: header row, then one row per element; empty cells are left out.</summary>

@@ -430,7 +430,8 @@ namespace ScanToTopo.UI
             Close();
         }
 
-        private static bool TryParseDouble(string text, out double value)
+        /// <summary>The current culture first, so "3,5" reads 3.5 on a French system; then the invariant one.</summary>
+        internal static bool TryParseDouble(string text, out double value)
         {
             if (double.TryParse(text, System.Globalization.NumberStyles.Any,
                     System.Globalization.CultureInfo.CurrentCulture, out value))

@@ -99,7 +99,5 @@ public class TerrainOptionsForm : Window
     }
 
     private static bool TryParsePositive(string text, out double value)
-        => (double.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out value)
-            || double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out value))
-           && value > 0;
+        => ClashDetectionForm.TryParseDouble(text, out value) && value > 0;
 }

@@ -61,13 +61,13 @@ namespace ScanToTopo.Core
         public static bool IsFilled(Parameter? p)
             => p != null && p.HasValue && (p.StorageType != StorageType.String || !string.IsNullOrWhiteSpace(p.AsString()));
 
-        /// <summary>The value as the export writes it and the import reads it back, to tell unchanged values.</summary>
+        /// <summary>The value as the export writes it and the import reads it back (numbers to the 15 significant digits that a workbook keeps), to tell unchanged values.</summary>
         public static string ValueText(Parameter p)
         {
             if (!p.HasValue) return "";
             switch (p.StorageType)
             {
-                case StorageType.Double: return p.AsDouble().ToString("R", CultureInfo.CurrentCulture);
+                case StorageType.Double: return p.AsDouble().ToString("G15", CultureInfo.CurrentCulture);
                 case StorageType.Integer when IsYesNo(p): return p.AsInteger() != 0 ? "true" : "false";
                 case StorageType.Integer: return p.AsInteger().ToString(CultureInfo.CurrentCulture);
                 case StorageType.String: return p.AsString() ?? "";
@@ -79,7 +79,7 @@ namespace ScanToTopo.Core
         {
             switch (cell.DataType)
             {
-                case XLDataType.Number: return cell.GetDouble().ToString("R", CultureInfo.CurrentCulture);
+                case XLDataType.Number: return cell.GetDouble().ToString("G15", CultureInfo.CurrentCulture);
                 case XLDataType.Boolean: return cell.GetBoolean() ? "true" : "false";
                 default: return cell.GetString();
             }
@@ -140,7 +140,8 @@ namespace ScanToTopo.Core
 
         /// <summary>
         /// In one transaction, each filled cell of the given columns goes to its element's (or
-        /// type's) parameter: unchanged when equal, written with ParameterValueWriter otherwise. A
+        /// type's) parameter: unchanged when equal to the value it had before the import (so a type
+        /// edited on one row is not set back by another row), written with ParameterValueWriter otherwise. A
         /// column whose parameter does not exist gets one (text, number or yes/no, from its cells),
         /// bound to the element's category. A failure rolls the whole import back and is rethrown.
         /// </summary>
@@ -149,6 +150,7 @@ namespace ScanToTopo.Core
             var report = new ParameterImportReport();
             var definitions = new Dictionary<string, Definition>();
             var created = new HashSet<string>();
+            var valuesBefore = new Dictionary<(ElementId, string), string>();
             var targets = columns.ToDictionary(c => c, targetOf);
 
             using var tx = new Transaction(doc, "Réimport Excel");
@@ -203,7 +205,8 @@ namespace ScanToTopo.Core
                         }
 
                         string current = ValueText(p);
-                        if (!isNew && current == text)
+                        if (!isNew && !valuesBefore.ContainsKey((owner.Id, column))) valuesBefore[(owner.Id, column)] = current;
+                        if (!isNew && valuesBefore[(owner.Id, column)] == text)
                         {
                             report.Unchanged++;
                             continue;

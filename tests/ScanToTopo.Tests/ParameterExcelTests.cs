@@ -60,7 +60,10 @@ namespace ScanToTopo.Tests
         public void EditedWorkbookUpdatesTheModelAndNewColumnsBecomeParameters()
         {
             var (doc, wall, type) = BuildModel();
-            string path = Export(doc, wall);
+            // Same type, 2.5 m high: the workbook keeps 15 significant digits of 8.2020997375328086 ft.
+            var untouched = doc.Add(new Wall(type, Line.CreateBound(XYZ.Zero, new XYZ(0, 10, 0))));
+            untouched.AddParameter("Hauteur", SpecTypeId.Length, 2.5 / 0.3048);
+            string path = Export(doc, wall, untouched);
             Edit(path, (ws, c) =>
             {
                 ws.Cell(2, c["Commentaires"]).Value = "B";
@@ -72,12 +75,13 @@ namespace ScanToTopo.Tests
                 ws.Cell(1, next).Value = "Note"; ws.Cell(2, next).Value = "à revoir";
                 ws.Cell(1, next + 1).Value = "Poids"; ws.Cell(2, next + 1).Value = 7.5;
                 ws.Cell(1, next + 2).Value = "Visible"; ws.Cell(2, next + 2).Value = true;
-                ws.Cell(3, 1).Value = 999999; ws.Cell(3, c["Commentaires"]).Value = "x";
+                ws.Cell(4, 1).Value = 999999; ws.Cell(4, c["Commentaires"]).Value = "x";
             });
 
             var report = ImportParametersCommand.Import(doc, ParameterExcel.ReadSheet(path));
 
             Assert.Equal((7, 3, 1, 1), (report.Modified, report.NewParameters, report.Failed, report.NotFound));
+            Assert.DoesNotContain(report.Rows, r => (string)r[0] == untouched.Id.Value.ToString());
             Assert.Equal("B", wall.LookupParameter("Commentaires").AsString());
             Assert.Equal(12.5, wall.LookupParameter("Hauteur").AsDouble());
             Assert.Equal(0, wall.LookupParameter("Porteur").AsInteger());

@@ -73,10 +73,18 @@ namespace ScanToTopo.Tests
         public void CorrectionsCountOnlyWhatReadsBack()
         {
             var m = BuildModel();
+            // Two doors whose shared type exports as IfcWindow, and a second pipe without a parameter.
+            var doorType = m.Doc.Add(new FamilySymbol(m.Doc.Add(new Family(BuiltInCategory.OST_Doors, "Porte simple")), "90"));
+            doorType.AddParameter(IfcClassification.ExportParameterName, SpecTypeId.String.Text, "IfcWindow");
+            m.Doc.Add(new FamilyInstance(doorType, XYZ.Zero));
+            var secondDoor = m.Doc.Add(new FamilyInstance(doorType, XYZ.Zero));
+            var secondPipe = m.Doc.Add(new Element(BuiltInCategory.OST_PipeCurves, "Tuyau 2"));
 
             var r = ClassifyIfcCommand.Classify(m.Doc, applyCorrections: true);
 
-            Assert.Equal((1, 3, 1, 1, 1), (r.Conforming, r.Corrected, r.ParametersCreated, r.PartlyCorrected, r.Failed));
+            Assert.Equal((1, 6, 2, 1, 1), (r.Conforming, r.Corrected, r.ParametersCreated, r.PartlyCorrected, r.Failed));
+            Assert.Equal(("type", "IfcWindow", "IfcDoor", "Corrigé"), (RowOf(r, secondDoor)[3], RowOf(r, secondDoor)[4], RowOf(r, secondDoor)[5], RowOf(r, secondDoor)[6]));
+            Assert.Equal(("", "Corrigé (paramètre créé)"), (RowOf(r, secondPipe)[3], RowOf(r, secondPipe)[6]));
             Assert.Equal("IfcCurtainWall", IfcClassification.FindExportParameter(m.CurtainWall).AsString());
             Assert.Equal("IfcBeam", IfcClassification.FindExportParameter(m.Joist).AsString());
             Assert.Equal("IfcPipeSegment", m.Pipe.LookupParameter(IfcClassification.ExportParameterName).AsString());

@@ -174,11 +174,16 @@ namespace ScanToTopo.Commands
             return report;
         }
 
-        /// <summary>The AncienNom / NouveauNom pairs of the workbook's first sheet.</summary>
+        /// <summary>
+        /// The old / new name pairs of the workbook's first sheet, under the column names of the current
+        /// language (the first two of csv.parammanager.rename.header), else AncienNom / NouveauNom.
+        /// </summary>
         public static List<(string Old, string New)> ReadRenamePairs(string xlsxPath)
         {
+            var names = Localization.T("csv.parammanager.rename.header").Split(';');
+            static string Read(Func<string, string> cell, string name, string french) => cell(name) is { Length: > 0 } text ? text : cell(french);
             return ParameterExcel.ReadNamedRows(xlsxPath)
-                .Select(cell => (cell("AncienNom"), cell("NouveauNom")))
+                .Select(cell => (Read(cell, names[0], "AncienNom"), Read(cell, names[1], "NouveauNom")))
                 .Where(p => p.Item1.Length > 0 && p.Item2.Length > 0)
                 .ToList();
         }

@@ -47,7 +47,7 @@ namespace ScanToTopo.Core
 
             if (def == null || !DataTypeMatches(def, dataType))
             {
-                string nameSuffix = dataType.TypeId.Split('.').Last();
+                string nameSuffix = dataType.TypeId.Split('-')[0].Split(':', '.').Last();
                 var options = new ExternalDefinitionCreationOptions(
                     def == null ? paramName : $"{paramName} ({nameSuffix})",
                     dataType);

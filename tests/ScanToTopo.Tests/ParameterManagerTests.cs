@@ -71,21 +71,28 @@ namespace ScanToTopo.Tests
             Bind(doc, "AncienCode", SpecTypeId.String.Text, true, BuiltInCategory.OST_Walls);
             Set(walls[0], "AncienCode", "A");
             Set(walls[1], "AncienCode", "B");
-            string path = Path.Combine(TestEnvironment.NewTempDir(), "renommage.xlsx");
-            using (var wb = new XLWorkbook())
+            Bind(doc, "CodeNouveau", SpecTypeId.Number, true);
+            static string Workbook(params string[] cells)
             {
+                string file = Path.Combine(TestEnvironment.NewTempDir(), "renommage.xlsx");
+                using var wb = new XLWorkbook();
                 var ws = wb.AddWorksheet("R");
-                ws.Cell(1, 1).Value = "AncienNom"; ws.Cell(1, 2).Value = "NouveauNom";
-                ws.Cell(2, 1).Value = "AncienCode"; ws.Cell(2, 2).Value = "CodeNouveau";
-                ws.Cell(3, 1).Value = "Absent"; ws.Cell(3, 2).Value = "Autre";
-                wb.SaveAs(path);
+                for (int i = 0; i < cells.Length; i++) ws.Cell(1 + i / 2, 1 + i % 2).Value = cells[i];
+                wb.SaveAs(file);
+                return file;
             }
+            string path = Workbook("AncienNom", "NouveauNom", "AncienCode", "CodeNouveau", "Absent", "Autre");
 
             var report = ParameterManagerCommand.Rename(doc, ParameterManagerCommand.ReadRenamePairs(path));
 
             Assert.Equal((2, 1), (report.Copied, report.Failed));
-            Assert.Equal(new[] { "A", "B", null }, walls.Select(w => w.LookupParameter("CodeNouveau").AsString()));
+            Assert.Equal(new[] { "A", "B", null }, walls.Select(w => w.LookupParameter("CodeNouveau (string)").AsString()));
             Assert.Equal("A", walls[0].LookupParameter("AncienCode").AsString());
+
+            // In English the columns are those that the English texts name; the French ones still read.
+            Localization.Current = "en";
+            Assert.Equal(new[] { ("AncienCode", "Code2") }, ParameterManagerCommand.ReadRenamePairs(Workbook("OldName", "NewName", "AncienCode", "Code2")));
+            Assert.Equal(2, ParameterManagerCommand.ReadRenamePairs(path).Count);
         }
 
         [Fact]

@@ -164,7 +164,7 @@ namespace ScanToTopo.Core
                         fe.ActualWidth > 0 && fe.ActualHeight > 0)
                     {
                         // Taille trop différente de celle de l'onglet : on remonte aux parents.
-                        if (Math.Abs(fe.ActualWidth * toDevice.M11 - width) >= MinPlausibleHeight ||
+                        if (Math.Abs(fe.ActualWidth * toDevice.M11 - width) >= 10 ||
                             Math.Abs(fe.ActualHeight * toDevice.M22 - height) >= 6)
                         {
                             current = VisualTreeHelper.GetParent(current);
@@ -175,8 +175,8 @@ namespace ScanToTopo.Core
                         catch { current = VisualTreeHelper.GetParent(current); continue; }
                         // La tolérance de position reste petite pour écarter les
                         // conteneurs englobants de taille voisine.
-                        if (Math.Abs(screenPos.X - left) < MinPlausibleHeight &&
-                            Math.Abs(screenPos.Y - top) < MinPlausibleHeight)
+                        if (Math.Abs(screenPos.X - left) < 10 &&
+                            Math.Abs(screenPos.Y - top) < 10)
                         {
                             target = c;
                             break;

@@ -160,20 +160,20 @@ namespace ScanToTopo.Core
                             // A perspective camera is accepted as a fallback. Its viewpoint,
                             // direction and up vector are read the same way, and any field-of-view
                             // data is ignored.
-                            var ortho = visu.Root?.Element("OrthogonalCamera") ?? visu.Root?.Element("PerspectiveCamera");
-                            if (ortho != null)
+                            var camera = visu.Root?.Element("OrthogonalCamera") ?? visu.Root?.Element("PerspectiveCamera");
+                            if (camera != null)
                             {
                                 t.Camera = new BcfCamera
                                 {
-                                    ViewX = ParseD(ortho.Element("CameraViewPoint")?.Element("X")),
-                                    ViewY = ParseD(ortho.Element("CameraViewPoint")?.Element("Y")),
-                                    ViewZ = ParseD(ortho.Element("CameraViewPoint")?.Element("Z")),
-                                    DirX = ParseD(ortho.Element("CameraDirection")?.Element("X")),
-                                    DirY = ParseD(ortho.Element("CameraDirection")?.Element("Y")),
-                                    DirZ = ParseD(ortho.Element("CameraDirection")?.Element("Z")),
-                                    UpX = ParseD(ortho.Element("CameraUpVector")?.Element("X")),
-                                    UpY = ParseD(ortho.Element("CameraUpVector")?.Element("Y")),
-                                    UpZ = ParseD(ortho.Element("CameraUpVector")?.Element("Z")),
+                                    ViewX = ParseD(camera.Element("CameraViewPoint")?.Element("X")),
+                                    ViewY = ParseD(camera.Element("CameraViewPoint")?.Element("Y")),
+                                    ViewZ = ParseD(camera.Element("CameraViewPoint")?.Element("Z")),
+                                    DirX = ParseD(camera.Element("CameraDirection")?.Element("X")),
+                                    DirY = ParseD(camera.Element("CameraDirection")?.Element("Y")),
+                                    DirZ = ParseD(camera.Element("CameraDirection")?.Element("Z")),
+                                    UpX = ParseD(camera.Element("CameraUpVector")?.Element("X")),
+                                    UpY = ParseD(camera.Element("CameraUpVector")?.Element("Y")),
+                                    UpZ = ParseD(camera.Element("CameraUpVector")?.Element("Z")),
                                 };
                             }
                         }

@@ -383,9 +383,9 @@ namespace ScanToTopo.UI
             if (!Presets.TryGetValue(presetKeys[index - 1], out var preset)) return;
 
             foreach (var cb in _groupACheckboxes)
-                cb.IsChecked = preset.Item1.Contains((string)cb.Tag);
+                cb.IsChecked = preset.A.Contains((string)cb.Tag);
             foreach (var cb in _groupBCheckboxes)
-                cb.IsChecked = preset.Item2.Contains((string)cb.Tag);
+                cb.IsChecked = preset.B.Contains((string)cb.Tag);
         }
 
         private void OnConfirm()

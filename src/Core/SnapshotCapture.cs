@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
-using ScanToTopo.Core;
 
 namespace ScanToTopo.Core
 {

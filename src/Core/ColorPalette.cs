@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace ScanToTopo.Core
 {
-    /// <summary>Palette nommée de couleurs utilisées par user-types (20 entrées).</summary>
+    /// <summary>Palette nommée des couleurs attribuées aux projets ouverts (20 entrées).</summary>
     public static class ColorPalette
     {
         /// <summary>
